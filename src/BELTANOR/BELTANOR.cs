@@ -1,0 +1,497 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography;
+
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.X509;
+using iTextSharp.text;
+using iTextSharp.text.pdf;
+using Org.BouncyCastle.Asn1;
+using System.Runtime.InteropServices;
+namespace BELTANOR
+{
+    [Guid("2BABF02F-0D1A-4917-A283-2AB77C674763")]
+    [ClassInterface(ClassInterfaceType.None)]
+    public class BELTANOR : IBELTANORInterface
+    {
+
+
+
+        private byte[] g_hashToBeSigned;
+        private PdfStamper g_stamper;
+        private PdfSignatureAppearance g_sap;
+        FileStream g_os;
+        PdfReader g_reader;
+
+        public BELTANOR()
+	    {
+
+	    }
+        public void TIFFToPdf(string[] tiffFile, string pdfFile, out string message)
+        {
+            message = "";
+            try
+            {
+                Document doc = new Document();
+                PdfWriter docWriter = PdfWriter.GetInstance(doc, new FileStream(pdfFile, FileMode.Create));
+                doc.Open();
+                for (int jj = 0; tiffFile[jj] != ""; jj++)
+                {
+                    iTextSharp.text.Image img = iTextSharp.text.Image.GetInstance(tiffFile[jj]);
+                    img.ScalePercent(75f, 75f);
+                    doc.Add(img);
+                }
+                doc.Close();
+            }
+            catch (Exception e)
+            {
+                message = e.Message;
+            }
+        }
+        public void IsPdfDocument(string pdfFilePath, out int typePdfFlag, out string message)
+        {
+            PdfReader reader = null;
+            typePdfFlag = -1;
+            message = "";
+            try
+            {
+                reader = new PdfReader(pdfFilePath);
+                typePdfFlag = 1;
+                AcroFields af = reader.AcroFields;
+
+                List<String> names = af.GetSignatureNames();
+                if (names.Count > 0)
+                {
+                    typePdfFlag = 2;
+                }
+            }
+            catch (Exception e)
+            {
+                message = e.Message;
+            }
+        }
+
+        public void VerifyPdf(string pdfFilePath, string signaturefield, out string[] signaturefields, out byte[]  sign_certificate, out long date_of_sign, out int doc_modified, out bool bsigCoversWholeDocument , out int revisionNumber, out int totalRevision, out string message)
+        {
+            signaturefields = null;
+            sign_certificate = null; 
+            date_of_sign = 0;
+            doc_modified = -1;
+            message = "";
+            bsigCoversWholeDocument = false;
+            totalRevision =-1;
+            revisionNumber = -1;
+            PdfReader reader=null;
+            try
+            {
+                reader = new PdfReader(pdfFilePath);
+                AcroFields af = reader.AcroFields;
+
+                List<String> names = af.GetSignatureNames();
+                if (names.Count == 0)
+                {
+                    reader.Close();
+                    return;
+                }
+                signaturefields = new string[names.Count];
+                int jj = 0;
+                for (jj = 0; jj < names.Count; jj++)
+                {
+                    signaturefields[jj] = names[jj].ToString();
+                }
+
+                jj = 0;
+                bool brevfound = true;
+                if (signaturefield != null)
+                {
+                    
+                    bsigCoversWholeDocument = af.SignatureCoversWholeDocument(signaturefield);
+                    brevfound = false;
+                    for (jj = 0; jj < names.Count; jj++)
+                    {
+                        if (signaturefield == names[jj])
+                        {
+                            brevfound = true;
+                            break;
+                        }
+                    }
+                }
+                else
+                {
+                    bsigCoversWholeDocument = af.SignatureCoversWholeDocument(signaturefields[0]);
+                    revisionNumber = af.GetRevision(signaturefields[0]);
+                
+                }
+                totalRevision =af.TotalRevisions;
+                if (!brevfound)
+                {
+                    reader.Close();
+                    return;
+                }
+                try
+                {
+                    PdfPKCS7 pk = af.VerifySignature(names[jj]);
+                    sign_certificate = pk.SigningCertificate.GetEncoded();
+                    date_of_sign = pk.SignDate.ToFileTimeUtc();
+                    if (pk.Verify())
+                    {
+                        doc_modified = 0;
+                    }
+                    else
+                    {
+                        doc_modified = 1;
+                    }
+
+                }
+                catch (Exception)
+                {
+
+                    doc_modified = 1;
+                }
+                reader.Close();
+            }
+            catch (Exception e)
+            {
+                if (reader != null)
+                {
+                    reader.Close();
+                }
+                message = e.Message;
+            }
+        }
+
+        public void OpenDocument(string pdfFilePath, out string message)
+        {
+            try
+            {
+                message = "";
+                g_reader = new PdfReader(pdfFilePath);
+            }
+            catch (Exception e)
+            {
+                message = e.Message;
+            }
+
+        }
+        public void CloseDocument()
+        {
+            g_reader.Close();
+            g_reader = null;
+        }
+        public void SplitDocument(string fileToCreate, int startpage, int endPage, out string message)
+        {
+            iTextSharp.text.Document document = null;
+            try
+            {
+
+                message = "";
+                if (g_reader == null)
+                {
+                    message = "OpenDocument non chiamata";
+                    return;
+                }
+                
+                 document = new iTextSharp.text.Document(g_reader.GetPageSizeWithRotation(1));
+                PdfCopy writer = new PdfCopy(document, new FileStream(fileToCreate, FileMode.Create));
+                document.Open();
+                for (int jj = startpage; jj <= endPage; jj++)
+                {
+                    PdfImportedPage page = writer.GetImportedPage(g_reader, jj);
+                    writer.AddPage(page);
+                }
+                document.Close();
+            }
+            catch (Exception e)
+            {
+                document.Close();
+                message = e.Message;
+            }
+        }
+        public void GetPdfPages(string pdfFilePath, out int numOfPages, out string message)
+        {
+            numOfPages = 0;
+            message = "";
+            bool bcascatoreader = false;
+            try
+            {
+                if (g_reader == null)
+                {
+                    g_reader = new PdfReader(pdfFilePath);
+                    bcascatoreader = true;
+                }
+                numOfPages = g_reader.NumberOfPages;
+                if (bcascatoreader)
+                {
+                    g_reader.Close();
+                }
+            }
+            catch (Exception e)
+            {
+                if (bcascatoreader)
+                {
+                    g_reader.Close();
+                }
+                message = e.Message;
+            }
+            if (bcascatoreader)
+            {
+                g_reader = null;
+            }
+        }
+
+        public void  SignPdfByStorage(string sourceFile, string outFile, int storageID, string KeyID, string path, string PIN, int topleft, int topright, int bottomleft, int bottomright, int pagetoaddsign, string imagePath, out string messages)
+        {
+            messages = "non implementata";
+        }
+       
+        private Org.BouncyCastle.Asn1.Asn1EncodableVector BuildUnsignedAttributes(byte[] respBytes)
+        {
+            Asn1InputStream inS = new Asn1InputStream(respBytes);
+            var dev = new Org.BouncyCastle.Asn1.Asn1EncodableVector();
+            var unsignedAttribs = new Org.BouncyCastle.Asn1.Asn1EncodableVector();
+
+            unsignedAttribs.Add(new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113549.1.9.16.2.14"));
+            var vvblocks = (Asn1Sequence)inS.ReadObject();
+            var bblocksURev = vvblocks;
+            unsignedAttribs.Add(new DerSet(bblocksURev));
+            dev.Add(new DerSequence(unsignedAttribs));
+            return dev;
+        }
+        private Org.BouncyCastle.Asn1.Asn1EncodableVector BuildSignedAttributes(byte[] hash, DateTime cal)
+        {
+            var dev = new Org.BouncyCastle.Asn1.Asn1EncodableVector();
+            var signedAttribs = new Org.BouncyCastle.Asn1.Asn1EncodableVector();
+
+            signedAttribs.Add(new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113549.1.9.3"));
+            signedAttribs.Add(new DerSet(new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113549.1.7.1")));
+            dev.Add(new DerSequence(signedAttribs));
+
+            signedAttribs = new Org.BouncyCastle.Asn1.Asn1EncodableVector();
+
+            signedAttribs.Add(new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113549.1.9.5"));
+            signedAttribs.Add(new DerSet(new Org.BouncyCastle.Asn1.DerUtcTime(cal)));
+            dev.Add(new DerSequence(signedAttribs));
+
+
+            signedAttribs = new Org.BouncyCastle.Asn1.Asn1EncodableVector();
+
+            signedAttribs.Add(new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113549.1.9.4"));
+            signedAttribs.Add(new DerSet(new Org.BouncyCastle.Asn1.DerOctetString(hash)));
+            dev.Add(new DerSequence(signedAttribs));
+
+            return dev;
+
+        }
+        private void CalculateNewCoords(iTextSharp.text.Rectangle rectPage, int rectSigReference, out int llx, out int lly, out int urx, out int ury)
+        {
+
+            int rectWidth = (int)rectPage.Width / 4;
+            int rectHeight = (int)rectPage.Height / 4;
+
+            llx = 0;
+            lly = (int)rectPage.Height - rectHeight;
+            urx = rectWidth;
+            ury = (int)rectPage.Height;
+
+            for (int jj = 1; jj < rectSigReference; jj++)
+            {
+                llx += rectWidth;
+                urx += rectWidth;
+
+                switch (jj)
+                {
+                    case 4:
+                    case 8:
+                    case 12:
+                        llx = 0;
+                        urx = rectWidth;
+                        lly -= rectHeight;
+                        ury -= rectHeight;
+                        break;
+                    default:
+                        break;
+                }
+            }
+
+        }
+        public void CreateSignPdf(string sourceFile, string outFile, int signatureType, byte[] signedData, byte[] hash, out byte[] hashToBeSigned,byte[] binCert, int rectSigReference, int llx, int lly, int urx, int ury, int pagetoaddsign, string imagePath, out string messages)
+        {
+            hashToBeSigned = null;
+            messages = "";
+            int nTempSignatureType = 0;
+            if (signatureType > 2)
+            {
+                nTempSignatureType = 1;
+                signatureType -= 3;
+            }
+            
+            PdfReader reader=null;
+            int inumpages=0;
+            try
+            {
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                messages = "";
+                reader = new PdfReader(sourceFile);
+                
+                if (g_stamper == null)
+                {
+                    HashAlgorithm hashAlg = null;
+                    if (nTempSignatureType == 0)
+                    {
+                        hashAlg = new SHA1Managed();
+                    }
+                    else
+                    {
+                        hashAlg = new SHA256Managed();
+                    }
+
+                    X509CertificateParser cp = new X509CertificateParser();
+                    Org.BouncyCastle.X509.X509Certificate[] chain = new Org.BouncyCastle.X509.X509Certificate[1];
+
+
+                    chain[0] = cp.ReadCertificate(binCert);
+                  
+
+                    GetPdfPages(sourceFile, out inumpages, out messages);
+                    if(pagetoaddsign ==-1 || pagetoaddsign==0   || pagetoaddsign > inumpages)
+                        pagetoaddsign = inumpages;
+                                
+                    
+                    g_os = new FileStream(outFile, FileMode.Create);
+                    switch (signatureType)
+                    {
+                        case 0://sign
+                            g_stamper = PdfStamper.CreateSignature(reader, g_os, '\0');
+                            break;
+                        case 1://approval
+                            g_stamper = PdfStamper.CreateSignature(reader, g_os, '\0', null, true); ;
+                            break;
+                        case 2://certificazione
+                            g_stamper = PdfStamper.CreateSignature(reader, g_os, '\0');
+                            break;
+                        default:
+                            throw new Exception("Parametro non valido");
+                    }
+
+                    g_sap = g_stamper.SignatureAppearance;
+
+                    g_sap.SetCrypto(null, chain, null, PdfSignatureAppearance.WINCER_SIGNED);
+                    g_sap.Reason = "LanbevelSignPDF";
+                    if (imagePath == "PDFA1A")
+                    {
+                        g_sap.Stamper.Writer.PDFXConformance = PdfWriter.PDFA1A;
+                        g_sap.Stamper.Writer.CreateXmpMetadata();
+
+                    }
+                    else if (imagePath == "PDFA1B")
+                    {
+                        g_sap.Stamper.Writer.PDFXConformance = PdfWriter.PDFA1B;
+                        g_sap.Stamper.Writer.CreateXmpMetadata();
+
+                    }
+                    else
+                        if (rectSigReference >= 0 && rectSigReference <= 16)
+                        {
+                            if (rectSigReference >= 1)
+                            {
+
+                                CalculateNewCoords(reader.GetPageSize(1), rectSigReference, out llx, out lly, out urx, out ury);
+
+                            }
+                           
+                            if (imagePath != null && imagePath != "")
+                            {
+                                g_sap.Render = PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
+                                g_sap.SignatureGraphic = iTextSharp.text.Image.GetInstance(imagePath);
+                            }
+                            else
+                            {
+                                g_sap.Render = PdfSignatureAppearance.SignatureRender.NameAndDescription;
+                            }
+                            g_sap.SetVisibleSignature(new iTextSharp.text.Rectangle(llx, lly, urx, ury), pagetoaddsign, null);
+                        }
+                    g_sap.SetExternalDigest(new byte[hashAlg.HashSize / 8], new byte[128], "RSA");
+
+
+
+                    
+
+                    PdfDictionary dic = new PdfDictionary();
+
+                    DateTime cal = DateTime.Now;
+                    PdfDate date1;
+                    date1 = new PdfDate(cal);
+                    dic.Put(PdfName.FT, PdfName.SIG);
+                    dic.Put(PdfName.FILTER, new PdfName("Adobe.PPKLite"));
+                    dic.Put(PdfName.SUBFILTER, new PdfName("adbe.pkcs7.detached"));
+                    dic.Put(PdfName.M, date1);
+                    dic.Put(PdfName.NAME, new PdfString(PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN")));
+                    if (signatureType == 2)
+                    {
+
+                        g_sap.CertificationLevel = PdfSignatureAppearance.CERTIFIED_NO_CHANGES_ALLOWED;
+                        PdfDictionary transformParams = new PdfDictionary();
+                        transformParams.Put(PdfName.P, new PdfNumber(inumpages));
+                        transformParams.Put(PdfName.V, new PdfName("1.2"));
+                        transformParams.Put(PdfName.TYPE, new PdfName("TransformParams"));
+                        PdfDictionary reference = new PdfDictionary();
+                        reference.Put(new PdfName("TransformMethod"), new PdfName("DocMDP"));
+                        reference.Put(PdfName.TYPE, new PdfName("SigRef"));
+                        reference.Put(new PdfName("TransformParams"), transformParams);
+                        PdfArray ar = new PdfArray();
+                        ar.Add(reference);
+                        dic.Put(new PdfName("Reference"), ar);
+                    }
+                    g_sap.CryptoDictionary = dic;
+
+
+                    Dictionary<PdfName, int> exc = new Dictionary<PdfName, int>();
+                    exc.Add(PdfName.CONTENTS, (int)(1024 * 10 * 2 + 2));
+                    g_sap.PreClose(exc);
+
+                    Stream s = g_sap.RangeStream;
+                    int read = 0;
+                    byte[] buff = new byte[8192];
+                    while ((read = s.Read(buff, 0, 8192)) > 0)
+                    {
+                        hashAlg.TransformBlock(buff, 0, read, buff, 0);
+                    }
+                    hashAlg.TransformFinalBlock(buff, 0, 0);
+                    hashToBeSigned = new byte[hashAlg.Hash.Length];
+                    g_hashToBeSigned = new byte[hashAlg.Hash.Length];
+                    System.Array.Copy(hashAlg.Hash, 0, hashToBeSigned, 0, hashAlg.Hash.Length);
+                    System.Array.Copy(hashAlg.Hash, 0, g_hashToBeSigned, 0, hashAlg.Hash.Length);
+                    reader.Close();
+
+
+                }
+                else
+                {
+                    for (int jj = 0; jj < hash.Length; jj++)
+                    {
+                        if (hash[jj] != g_hashToBeSigned[jj])
+                        {
+                            throw new Exception("Hash non coincidenti");
+                        }
+                    }
+                    g_hashToBeSigned = null;
+                    byte[] sg=signedData;
+                    PdfDictionary tempdic = new PdfDictionary();
+                    byte[] bigarray = new byte[1024 * 10];
+                    System.Array.Copy(sg, 0, bigarray, 0, sg.Length);
+                    
+                    tempdic.Put(PdfName.CONTENTS, new PdfString(bigarray).SetHexWriting(true));
+                    g_sap.Close(tempdic);
+             
+                }
+            }
+            catch (Exception e)
+            {
+                messages = e.Message;
+            }
+        }
+    }
+}
