@@ -61,7 +61,7 @@ namespace BELTANOR
                 typePdfFlag = 1;
                 AcroFields af = reader.AcroFields;
 
-                List<String> names = af.GetSignatureNames();
+                IList<String> names = af.GetSignatureNames();
                 if (names.Count > 0)
                 {
                     typePdfFlag = 2;
@@ -89,7 +89,7 @@ namespace BELTANOR
                 reader = new PdfReader(pdfFilePath);
                 AcroFields af = reader.AcroFields;
 
-                List<String> names = af.GetSignatureNames();
+                IList<String> names = af.GetSignatureNames();
                 if (names.Count == 0)
                 {
                     reader.Close();
@@ -132,7 +132,7 @@ namespace BELTANOR
                 }
                 try
                 {
-                    PdfPKCS7 pk = af.VerifySignature(names[jj]);
+                    PdfPkcs7 pk = af.VerifySignature(names[jj]);
                     sign_certificate = pk.SigningCertificate.GetEncoded();
                     date_of_sign = pk.SignDate.ToFileTimeUtc();
                     if (pk.Verify())
@@ -255,7 +255,7 @@ namespace BELTANOR
             unsignedAttribs.Add(new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113549.1.9.16.2.14"));
             var vvblocks = (Asn1Sequence)inS.ReadObject();
             var bblocksURev = vvblocks;
-            unsignedAttribs.Add(new DerSet(bblocksURev));
+            unsignedAttribs.Add(new DerSet((Asn1Encodable)bblocksURev));
             dev.Add(new DerSequence(unsignedAttribs));
             return dev;
         }
@@ -378,17 +378,17 @@ namespace BELTANOR
 
                     g_sap = g_stamper.SignatureAppearance;
 
-                    g_sap.SetCrypto(null, chain, null, PdfSignatureAppearance.WINCER_SIGNED);
+                    g_sap.SetCrypto(null, chain, null, PdfSignatureAppearance.WincerSigned);
                     g_sap.Reason = "LanbevelSignPDF";
                     if (imagePath == "PDFA1A")
                     {
-                        g_sap.Stamper.Writer.PDFXConformance = PdfWriter.PDFA1A;
+                        g_sap.Stamper.Writer.PdfxConformance = PdfWriter.PDFA1A;
                         g_sap.Stamper.Writer.CreateXmpMetadata();
 
                     }
                     else if (imagePath == "PDFA1B")
                     {
-                        g_sap.Stamper.Writer.PDFXConformance = PdfWriter.PDFA1B;
+                        g_sap.Stamper.Writer.PdfxConformance = PdfWriter.PDFA1B;
                         g_sap.Stamper.Writer.CreateXmpMetadata();
 
                     }
@@ -424,11 +424,11 @@ namespace BELTANOR
                     DateTime cal = DateTime.Now;
                     PdfDate date1;
                     date1 = new PdfDate(cal);
-                    dic.Put(PdfName.FT, PdfName.SIG);
-                    dic.Put(PdfName.FILTER, new PdfName("Adobe.PPKLite"));
-                    dic.Put(PdfName.SUBFILTER, new PdfName("adbe.pkcs7.detached"));
+                    dic.Put(PdfName.Ft, PdfName.Sig);
+                    dic.Put(PdfName.Filter, new PdfName("Adobe.PPKLite"));
+                    dic.Put(PdfName.Subfilter, new PdfName("adbe.pkcs7.detached"));
                     dic.Put(PdfName.M, date1);
-                    dic.Put(PdfName.NAME, new PdfString(PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN")));
+                    dic.Put(PdfName.Name, new PdfString(PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN")));
                     if (signatureType == 2)
                     {
 
@@ -448,8 +448,8 @@ namespace BELTANOR
                     g_sap.CryptoDictionary = dic;
 
 
-                    Dictionary<PdfName, int> exc = new Dictionary<PdfName, int>();
-                    exc.Add(PdfName.CONTENTS, (int)(1024 * 10 * 2 + 2));
+                    System.util.NullValueDictionary<PdfName, int> exc = new System.util.NullValueDictionary<PdfName, int>();
+                    exc.Add(PdfName.Contents, (int)(1024 * 10 * 2 + 2));
                     g_sap.PreClose(exc);
 
                     Stream s = g_sap.RangeStream;
@@ -483,8 +483,9 @@ namespace BELTANOR
                     byte[] bigarray = new byte[1024 * 10];
                     System.Array.Copy(sg, 0, bigarray, 0, sg.Length);
                     
-                    tempdic.Put(PdfName.CONTENTS, new PdfString(bigarray).SetHexWriting(true));
+                    tempdic.Put(PdfName.Contents, new PdfString(bigarray).SetHexWriting(true));
                     g_sap.Close(tempdic);
+                    g_stamper = null;
              
                 }
             }
