@@ -52,6 +52,9 @@ namespace BELTANOR.Example
                         b.CreateSignPdf(args[1], args[2], signatureType, signedData, hash, out hash, cert.GetEncoded(), 1, 0, 0, 0, 0, -1, null, out message);
                     }
                     break;
+                case "signtoken":
+                    b.SignPdfByStorage(args[1], args[2], int.Parse(args[4]), args[5], args[3], args[6], 36, 36, 216, 126, args.Length > 7 ? int.Parse(args[7]) : -1, args.Length > 8 ? Path.GetFullPath(args[8]) : null, out message);
+                    break;
                 case "verify":
                     string[] signaturefields;
                     byte[] sign_certificate;
@@ -67,7 +70,7 @@ namespace BELTANOR.Example
                     Console.WriteLine("revisionNumber: " + revisionNumber + " totalRevision: " + totalRevision);
                     break;
                 default:
-                    Console.WriteLine("uso: tiff2pdf OUT.pdf A.tif [B.tif ...] | pages FILE.pdf | ispdf FILE | split IN.pdf OUT.pdf FIRST LAST | sign IN.pdf OUT.pdf ID.p12 PASSWORD [TYPE] | verify FILE.pdf [FIELD]");
+                    Console.WriteLine("uso: tiff2pdf OUT.pdf A.tif [B.tif ...] | pages FILE.pdf | ispdf FILE | split IN.pdf OUT.pdf FIRST LAST | sign IN.pdf OUT.pdf ID.p12 PASSWORD [TYPE] | signtoken IN.pdf OUT.pdf MODULE STORAGE KEYID PIN [PAGE] [IMAGE] | verify FILE.pdf [FIELD]");
                     return 2;
             }
             Console.WriteLine("message: " + message);

@@ -9,6 +9,10 @@ using Org.BouncyCastle.X509;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Cms;
+using Org.BouncyCastle.Asn1.X509;
+using Net.Pkcs11Interop.Common;
+using Net.Pkcs11Interop.HighLevelAPI;
 using System.Runtime.InteropServices;
 namespace BELTANOR
 {
@@ -243,7 +247,44 @@ namespace BELTANOR
 
         public void  SignPdfByStorage(string sourceFile, string outFile, int storageID, string KeyID, string path, string PIN, int topleft, int topright, int bottomleft, int bottomright, int pagetoaddsign, string imagePath, out string messages)
         {
-            messages = "non implementata";
+            messages = "";
+            try
+            {
+                Pkcs11InteropFactories factories = new Pkcs11InteropFactories();
+                using (IPkcs11Library library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, path, AppType.MultiThreaded))
+                using (ISession session = library.GetSlotList(SlotsType.WithTokenPresent)[storageID].OpenSession(SessionType.ReadOnly))
+                {
+                    session.Login(CKU.CKU_USER, PIN);
+                    byte[] ckaId = ConvertUtils.HexStringToBytes(KeyID);
+                    List<IObjectHandle> certs = session.FindAllObjects(new List<IObjectAttribute> { factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE), factories.ObjectAttributeFactory.Create(CKA.CKA_ID, ckaId) });
+                    List<IObjectHandle> keys = session.FindAllObjects(new List<IObjectAttribute> { factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY), factories.ObjectAttributeFactory.Create(CKA.CKA_ID, ckaId) });
+                    if (certs.Count == 0 || keys.Count == 0)
+                    {
+                        throw new Exception("Chiave o certificato non trovati");
+                    }
+                    byte[] binCert = session.GetAttributeValue(certs[0], new List<CKA> { CKA.CKA_VALUE })[0].GetValueAsByteArray();
+
+                    byte[] hash;
+                    CreateSignPdf(sourceFile, outFile, 3, null, null, out hash, binCert, 0, topleft, topright, bottomleft, bottomright, pagetoaddsign, imagePath, out messages);
+                    if (messages != "")
+                    {
+                        return;
+                    }
+                    DerSet signedAttribs = new DerSet(BuildSignedAttributes(hash, DateTime.UtcNow));
+                    byte[] signature = session.Sign(factories.MechanismFactory.Create(CKM.CKM_SHA256_RSA_PKCS), keys[0], signedAttribs.GetEncoded(Asn1Encodable.Der));
+                    session.Logout();
+
+                    X509CertificateStructure cert = X509CertificateStructure.GetInstance(binCert);
+                    AlgorithmIdentifier sha256 = new AlgorithmIdentifier(Org.BouncyCastle.Asn1.Nist.NistObjectIdentifiers.IdSha256, DerNull.Instance);
+                    SignerInfo si = new SignerInfo(new SignerIdentifier(new IssuerAndSerialNumber(cert.Issuer, cert.SerialNumber)), sha256, signedAttribs, new AlgorithmIdentifier(Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.RsaEncryption, DerNull.Instance), new DerOctetString(signature), (Asn1Set)null);
+                    SignedData sd = new SignedData(new DerSet(sha256), new ContentInfo(CmsObjectIdentifiers.Data, null), new DerSet(cert), null, new DerSet(si));
+                    CreateSignPdf(sourceFile, outFile, 3, new ContentInfo(CmsObjectIdentifiers.SignedData, sd).GetEncoded(Asn1Encodable.Der), hash, out hash, binCert, 0, topleft, topright, bottomleft, bottomright, pagetoaddsign, imagePath, out messages);
+                }
+            }
+            catch (Exception e)
+            {
+                messages = e.Message;
+            }
         }
        
         private Org.BouncyCastle.Asn1.Asn1EncodableVector BuildUnsignedAttributes(byte[] respBytes)

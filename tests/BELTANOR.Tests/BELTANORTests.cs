@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -72,6 +73,13 @@ namespace BELTANOR.Tests
         {
             new BELTANOR().VerifyPdf(file, field, out fields, out certificate, out date, out modified, out whole, out revision, out total, out string message);
             Assert.Equal("", message);
+        }
+
+        static void Run(string file, string arguments)
+        {
+            Process p = Process.Start(file, arguments);
+            p.WaitForExit();
+            Assert.Equal(0, p.ExitCode);
         }
 
         [Fact]
@@ -203,6 +211,34 @@ namespace BELTANOR.Tests
             File.WriteAllBytes(signedFile, bytes);
             Verify(signedFile, null, out _, out _, out _, out int modified, out _, out _, out _);
             Assert.Equal(1, modified);
+        }
+
+        // Il token SoftHSM2 sta al posto della smart card; SOFTHSM2_CONF viene da test.runsettings.
+        [Fact]
+        public void SignPdfByStorage_SignsWithTheKeyOnTheToken()
+        {
+            const string module = "/usr/lib/softhsm/libsofthsm2.so";
+            string tokens = Path.Combine(dir, "tokens");
+            Directory.CreateDirectory(tokens);
+            File.WriteAllText(Environment.GetEnvironmentVariable("SOFTHSM2_CONF"), "directories.tokendir = " + tokens + "\n");
+            Run("softhsm2-util", "--init-token --free --label beltanor --pin 1234 --so-pin 5678");
+            Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {dir}/key.pem -out {dir}/cert.pem -days 2 -subj /CN=Token");
+            Run("openssl", $"x509 -in {dir}/cert.pem -outform der -out {dir}/cert.der");
+            Run("softhsm2-util", $"--import {dir}/key.pem --token beltanor --label firma --id 01 --pin 1234");
+            Run("pkcs11-tool", $"--module {module} --token-label beltanor --login --pin 1234 --write-object {dir}/cert.der --type cert --id 01");
+
+            BELTANOR b = new BELTANOR();
+            string pdf = MakePdf("token.pdf", 1), signedFile = Path.Combine(dir, "token-signed.pdf");
+            b.SignPdfByStorage(pdf, signedFile, 0, "01", module, "1234", 36, 36, 216, 126, 1, null, out string messages);
+            Assert.Equal("", messages);
+            Verify(signedFile, null, out _, out byte[] certificate, out _, out int modified, out _, out _, out _);
+            Assert.Equal(0, modified);
+            Assert.Equal(File.ReadAllBytes(dir + "/cert.der"), certificate);
+
+            b.SignPdfByStorage(pdf, signedFile, 0, "01", module, "0000", 36, 36, 216, 126, 1, null, out messages);
+            Assert.Contains("CKR_PIN_INCORRECT", messages);
+            b.SignPdfByStorage(pdf, signedFile, 0, "02", module, "1234", 36, 36, 216, 126, 1, null, out messages);
+            Assert.Equal("Chiave o certificato non trovati", messages);
         }
     }
 }
