@@ -118,6 +118,7 @@ namespace BELTANOR
                         if (signaturefield == names[jj])
                         {
                             brevfound = true;
+                            revisionNumber = af.GetRevision(names[jj]);
                             break;
                         }
                     }
@@ -209,8 +210,17 @@ namespace BELTANOR
             }
             catch (Exception e)
             {
-                document.Close();
                 message = e.Message;
+                try
+                {
+                    if (document != null)
+                    {
+                        document.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                }
             }
         }
         public void GetPdfPages(string pdfFilePath, out int numOfPages, out string message)
@@ -283,6 +293,11 @@ namespace BELTANOR
             }
             catch (Exception e)
             {
+                if (g_stamper != null)
+                {
+                    g_os.Close();
+                    g_stamper = null;
+                }
                 messages = e.Message;
             }
         }
@@ -532,6 +547,11 @@ namespace BELTANOR
             }
             catch (Exception e)
             {
+                if (g_os != null)
+                {
+                    g_os.Close();
+                }
+                g_stamper = null;
                 messages = e.Message;
             }
         }

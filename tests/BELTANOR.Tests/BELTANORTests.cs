@@ -132,8 +132,10 @@ namespace BELTANOR.Tests
             string pdf = MakePdf("split.pdf", 4);
             b.OpenDocument(pdf, out message);
             b.SplitDocument(part, 2, 3, out message);
-            b.CloseDocument();
             Assert.Equal("", message);
+            b.SplitDocument(Path.Combine(dir, "none.pdf"), 5, 6, out message);
+            b.CloseDocument();
+            Assert.NotEqual("", message);
             PdfReader original = new PdfReader(pdf), split = new PdfReader(part);
             Assert.Equal(2, split.NumberOfPages);
             Assert.Equal(original.GetPageContent(2), split.GetPageContent(1));
@@ -168,6 +170,10 @@ namespace BELTANOR.Tests
             otherHash[0] ^= 1;
             b.CreateSignPdf(pdf, Path.Combine(dir, "wrong-signed.pdf"), 0, Pkcs7.Sign(otherHash, 0, keys.Private, cert), otherHash, out hash, cert.GetEncoded(), 1, 0, 0, 0, 0, 1, null, out messages);
             Assert.Equal("Hash non coincidenti", messages);
+            // dopo un errore lo stesso oggetto riparte dalla prima fase
+            b.CreateSignPdf(pdf, Path.Combine(dir, "wrong-signed.pdf"), 0, null, null, out hash, cert.GetEncoded(), 1, 0, 0, 0, 0, 1, Path.Combine(dir, "nonesiste.tif"), out messages);
+            Assert.Contains("nonesiste.tif", messages);
+            Sign(b, pdf, "wrong-signed.pdf", 0);
 
             new BELTANOR().CreateSignPdf(pdf, Path.Combine(dir, "bad-type.pdf"), 6, null, null, out hash, cert.GetEncoded(), 1, 0, 0, 0, 0, 1, null, out messages);
             Assert.Equal("Parametro non valido", messages);
@@ -191,11 +197,12 @@ namespace BELTANOR.Tests
         {
             string signedFile = Sign(new BELTANOR(), MakePdf("approval.pdf", 1), "approval-1.pdf", 3);
             string approved = Sign(new BELTANOR(), signedFile, "approval-2.pdf", 4);
-            Verify(approved, "Signature2", out string[] fields, out _, out _, out int modified, out bool whole, out _, out int total);
+            Verify(approved, "Signature2", out string[] fields, out _, out _, out int modified, out bool whole, out int revision, out int total);
             Assert.Equal(new[] { "Signature1", "Signature2" }, fields);
             Assert.Equal(0, modified);
             Assert.True(whole);
             Assert.Equal(2, total);
+            Assert.Equal(2, revision);
             Verify(approved, null, out _, out _, out _, out modified, out whole, out _, out _);
             Assert.Equal(0, modified);
             Assert.False(whole);
@@ -226,10 +233,16 @@ namespace BELTANOR.Tests
             Run("openssl", $"x509 -in {dir}/cert.pem -outform der -out {dir}/cert.der");
             Run("softhsm2-util", $"--import {dir}/key.pem --token beltanor --label firma --id 01 --pin 1234");
             Run("pkcs11-tool", $"--module {module} --token-label beltanor --login --pin 1234 --write-object {dir}/cert.der --type cert --id 01");
+            Run("openssl", $"req -x509 -newkey ec -pkeyopt ec_paramgen_curve:prime256v1 -nodes -keyout {dir}/ec.pem -outform der -out {dir}/ec.der -days 2 -subj /CN=EC");
+            Run("softhsm2-util", $"--import {dir}/ec.pem --token beltanor --label ec --id 03 --pin 1234");
+            Run("pkcs11-tool", $"--module {module} --token-label beltanor --login --pin 1234 --write-object {dir}/ec.der --type cert --id 03");
 
             BELTANOR b = new BELTANOR();
             string pdf = MakePdf("token.pdf", 1), signedFile = Path.Combine(dir, "token-signed.pdf");
-            b.SignPdfByStorage(pdf, signedFile, 0, "01", module, "1234", 36, 36, 216, 126, 1, null, out string messages);
+            // una chiave EC non firma con CKM_SHA256_RSA_PKCS: l'errore del token, poi la firma riparte
+            b.SignPdfByStorage(pdf, signedFile, 0, "03", module, "1234", 36, 36, 216, 126, 1, null, out string messages);
+            Assert.Contains("C_Sign", messages);
+            b.SignPdfByStorage(pdf, signedFile, 0, "01", module, "1234", 36, 36, 216, 126, 1, null, out messages);
             Assert.Equal("", messages);
             Verify(signedFile, null, out _, out byte[] certificate, out _, out int modified, out _, out _, out _);
             Assert.Equal(0, modified);
