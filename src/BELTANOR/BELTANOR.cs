@@ -308,10 +308,9 @@ namespace BELTANOR
             var dev = new Org.BouncyCastle.Asn1.Asn1EncodableVector();
             var unsignedAttribs = new Org.BouncyCastle.Asn1.Asn1EncodableVector();
 
-            unsignedAttribs.Add(new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113549.1.9.16.2.14"));
-            var vvblocks = (Asn1Sequence)inS.ReadObject();
-            var bblocksURev = vvblocks;
-            unsignedAttribs.Add(new DerSet((Asn1Encodable)bblocksURev));
+            unsignedAttribs.Add(Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.IdAASignatureTimeStampToken);
+            Asn1Encodable timeStampToken = (Asn1Sequence)inS.ReadObject();
+            unsignedAttribs.Add(new DerSet(timeStampToken));
             dev.Add(new DerSequence(unsignedAttribs));
             return dev;
         }
@@ -320,20 +319,20 @@ namespace BELTANOR
             var dev = new Org.BouncyCastle.Asn1.Asn1EncodableVector();
             var signedAttribs = new Org.BouncyCastle.Asn1.Asn1EncodableVector();
 
-            signedAttribs.Add(new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113549.1.9.3"));
-            signedAttribs.Add(new DerSet(new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113549.1.7.1")));
+            signedAttribs.Add(CmsAttributes.ContentType);
+            signedAttribs.Add(new DerSet(CmsObjectIdentifiers.Data));
             dev.Add(new DerSequence(signedAttribs));
 
             signedAttribs = new Org.BouncyCastle.Asn1.Asn1EncodableVector();
 
-            signedAttribs.Add(new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113549.1.9.5"));
+            signedAttribs.Add(CmsAttributes.SigningTime);
             signedAttribs.Add(new DerSet(new Org.BouncyCastle.Asn1.DerUtcTime(cal)));
             dev.Add(new DerSequence(signedAttribs));
 
 
             signedAttribs = new Org.BouncyCastle.Asn1.Asn1EncodableVector();
 
-            signedAttribs.Add(new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113549.1.9.4"));
+            signedAttribs.Add(CmsAttributes.MessageDigest);
             signedAttribs.Add(new DerSet(new Org.BouncyCastle.Asn1.DerOctetString(hash)));
             dev.Add(new DerSequence(signedAttribs));
 
