@@ -103,7 +103,7 @@ namespace BELTANOR
                 int jj = 0;
                 for (jj = 0; jj < names.Count; jj++)
                 {
-                    signaturefields[jj] = names[jj].ToString();
+                    signaturefields[jj] = names[jj];
                 }
 
                 jj = 0;
@@ -422,7 +422,7 @@ namespace BELTANOR
                             g_stamper = PdfStamper.CreateSignature(reader, g_os, '\0');
                             break;
                         case 1://approval
-                            g_stamper = PdfStamper.CreateSignature(reader, g_os, '\0', null, true); ;
+                            g_stamper = PdfStamper.CreateSignature(reader, g_os, '\0', null, true);
                             break;
                         case 2://certificazione
                             g_stamper = PdfStamper.CreateSignature(reader, g_os, '\0');
@@ -476,13 +476,10 @@ namespace BELTANOR
 
                     PdfDictionary dic = new PdfDictionary();
 
-                    DateTime cal = DateTime.Now;
-                    PdfDate date1;
-                    date1 = new PdfDate(cal);
                     dic.Put(PdfName.Ft, PdfName.Sig);
                     dic.Put(PdfName.Filter, new PdfName("Adobe.PPKLite"));
                     dic.Put(PdfName.Subfilter, new PdfName("adbe.pkcs7.detached"));
-                    dic.Put(PdfName.M, date1);
+                    dic.Put(PdfName.M, new PdfDate(DateTime.Now));
                     dic.Put(PdfName.Name, new PdfString(PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN")));
                     if (signatureType == 2)
                     {
@@ -504,13 +501,13 @@ namespace BELTANOR
 
 
                     System.util.NullValueDictionary<PdfName, int> exc = new System.util.NullValueDictionary<PdfName, int>();
-                    exc.Add(PdfName.Contents, (int)(1024 * 10 * 2 + 2));
+                    exc.Add(PdfName.Contents, 1024 * 10 * 2 + 2);
                     g_sap.PreClose(exc);
 
                     Stream s = g_sap.RangeStream;
                     int read = 0;
                     byte[] buff = new byte[8192];
-                    while ((read = s.Read(buff, 0, 8192)) > 0)
+                    while ((read = s.Read(buff, 0, buff.Length)) > 0)
                     {
                         hashAlg.TransformBlock(buff, 0, read, buff, 0);
                     }
@@ -533,10 +530,9 @@ namespace BELTANOR
                         }
                     }
                     g_hashToBeSigned = null;
-                    byte[] sg=signedData;
                     PdfDictionary tempdic = new PdfDictionary();
                     byte[] bigarray = new byte[1024 * 10];
-                    System.Array.Copy(sg, 0, bigarray, 0, sg.Length);
+                    System.Array.Copy(signedData, 0, bigarray, 0, signedData.Length);
                     
                     tempdic.Put(PdfName.Contents, new PdfString(bigarray).SetHexWriting(true));
                     g_sap.Close(tempdic);
