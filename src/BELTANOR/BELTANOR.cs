@@ -227,29 +227,29 @@ namespace BELTANOR
         {
             numOfPages = 0;
             message = "";
-            bool bcascatoreader = false;
+            bool bopenedHere = false;
             try
             {
                 if (g_reader == null)
                 {
                     g_reader = new PdfReader(pdfFilePath);
-                    bcascatoreader = true;
+                    bopenedHere = true;
                 }
                 numOfPages = g_reader.NumberOfPages;
-                if (bcascatoreader)
+                if (bopenedHere)
                 {
                     g_reader.Close();
                 }
             }
             catch (Exception e)
             {
-                if (bcascatoreader)
+                if (bopenedHere)
                 {
                     g_reader.Close();
                 }
                 message = e.Message;
             }
-            if (bcascatoreader)
+            if (bopenedHere)
             {
                 g_reader = null;
             }
@@ -375,10 +375,10 @@ namespace BELTANOR
         {
             hashToBeSigned = null;
             messages = "";
-            int nTempSignatureType = 0;
+            int nHashType = 0;
             if (signatureType > 2)
             {
-                nTempSignatureType = 1;
+                nHashType = 1;
                 signatureType -= 3;
             }
             
@@ -394,7 +394,7 @@ namespace BELTANOR
                 if (g_stamper == null)
                 {
                     HashAlgorithm hashAlg = null;
-                    if (nTempSignatureType == 0)
+                    if (nHashType == 0)
                     {
                         hashAlg = new SHA1Managed();
                     }
